@@ -4,10 +4,10 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
-using BrireTo.SelmeVex.VelmeRa.Core;
-using BrireTo.SelmeVex.VelmeRa.Legacy;
-using BrireTo.SelmeVex.VelmeRa.Services;
-using BrireTo.SelmeVex.VelmeRa.Utilities;
+using BrireTo.SelmeVex.LDCommon.Core;
+using BrireTo.SelmeVex.LDCommon.Legacy;
+using BrireTo.SelmeVex.LDCommon.Services;
+using BrireTo.SelmeVex.LDCommon.Utilities;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -405,7 +405,7 @@ namespace BrireTo.SelmeVex.LanteNor
 
                string[] delim = new string[] { "e", " " };
                String[] strTemp = ((string)jslocal["TAG_CAL_LEVEL_49"]).Split(delim, StringSplitOptions.None);
-               rec.CalLevel = strTemp.Length > 1 ? Math.Pow(Convert.ToDouble(strTemp[0]), Convert.ToDouble(strTemp[1])) : SlmConstants.InvalidVal;
+               rec.CalLevel = strTemp.Length > 1 ? Convert.ToDouble(strTemp[0]) * Math.Pow(10, Convert.ToDouble(strTemp[1])) : SlmConstants.InvalidVal;
 
                rec.Sum_X = (float)jslocal["TAG_SUM_FACTOR_KX_34"];
                rec.Sum_Y = (float)jslocal["TAG_SUM_FACTOR_KY_35"];

@@ -265,7 +265,7 @@ namespace BrireTo.SelmeVex.LanteNor
                                 }
                             }
 
-                            opResult = ParseRecord(fs, rec);
+                            opResult = ParseRecord(fs, rec, propsOnly);
                             if (ParseResult.BadFileHeader == opResult)
                             {
                                 break;
@@ -480,7 +480,7 @@ namespace BrireTo.SelmeVex.LanteNor
         {
             BrireTo.SelmeVex.LDCommon.MetaData.GeneralInfo genInfo = null;
 
-            string metaFilename = Path.GetDirectoryName(filename) + "\\" + Path.GetFileNameWithoutExtension(filename) + ".meta";
+            string metaFilename = Path.Combine(Path.GetDirectoryName(filename), Path.GetFileNameWithoutExtension(filename) + ".meta");
             try
             {
                 if (File.Exists(metaFilename))
@@ -596,7 +596,7 @@ namespace BrireTo.SelmeVex.LanteNor
             rec.SlmRec.Model = dfh.model;
             rec.SlmRec.PurOptions = dfh.options;
 
-            rec.SlmRec.MeterType = LDConvert.GetMeterTypeFromModel(dfh.model);
+            rec.SlmRec.MeterType = GetMeterType(dfh.model);
 
             bool bContinue = true;
             long lCurrPos = fs.Position;
@@ -879,7 +879,7 @@ namespace BrireTo.SelmeVex.LanteNor
                     else
                     {
                         bContinue = false;
-                        sParseErrs += AnalyzeBlockHeaderFailure(TagOrderDict, failedTag, sParseErrs);
+                        sParseErrs = AnalyzeBlockHeaderFailure(TagOrderDict, failedTag, sParseErrs);
                         parseResult = !string.IsNullOrEmpty(sParseErrs) ? ParseResult.ParseError : parseResult;
                     }
                 }
@@ -2595,6 +2595,76 @@ namespace BrireTo.SelmeVex.LanteNor
 
             wx = LDConvert.ByteArrayToStruct<WeatherData_t>(data, 0);
             rec.SlmRec.Weather = wx;
+        }
+
+        private void ProcessBlockIntervals(FileStream fs, RecordInfo rec, BlockInfo bi)
+        {
+            SlmLevels_t lev = new SlmLevels_t();
+            int levSiz = Marshal.SizeOf(lev);
+            int bandSiz = Marshal.SizeOf(new Level_t());
+            int numOba11 = 0;
+            int numOba13 = 0;
+            if (rec.SlmRec.ObaBandWidth == ObaBandwidth.OCTAVE || rec.SlmRec.ObaBandWidth == ObaBandwidth.BOTH)
+            {
+                numOba11 = SlmConstants.FullOctaveBins;
+            }
+            if (rec.SlmRec.ObaBandWidth == ObaBandwidth.THIRD || rec.SlmRec.ObaBandWidth == ObaBandwidth.BOTH)
+            {
+                numOba13 = SlmConstants.ThirdOctaveBins;
+            }
+
+            // Each record is an SlmLevels_t followed by its 1/1 and 1/3 octave bands
+            int bandBytes = (numOba11 + numOba13) * bandSiz;
+            int bytesPerRec = bi.dataLen / bi.numRecords;
+            int baseRecSize = bytesPerRec - bandBytes;
+            if (baseRecSize > 0)
+            {
+                int readSize = Math.Min(levSiz, baseRecSize);
+                byte[] data = new byte[readSize];
+                byte[] bandData = new byte[bandBytes];
+                for (int idx = 0; idx < bi.numRecords; ++idx)
+                {
+                    fs.Read(data, 0, readSize);
+                    lev = LDConvert.ByteArrayToStruct<SlmLevels_t>(data, 0);
+                    if (baseRecSize > readSize)
+                    {
+                        fs.Seek(baseRecSize - readSize, SeekOrigin.Current);
+                    }
+
+                    fs.Read(bandData, 0, bandBytes);
+                    Level_t[] lev11 = new Level_t[SlmConstants.FullOctaveBins];
+                    Level_t[] lev13 = new Level_t[SlmConstants.ThirdOctaveBins];
+                    for (int jdx = 0; jdx < numOba11; ++jdx)
+                    {
+                        lev11[jdx] = LDConvert.ByteArrayToStruct<Level_t>(bandData, jdx * bandSiz);
+                    }
+                    for (int jdx = 0; jdx < numOba13; ++jdx)
+                    {
+                        lev13[jdx] = LDConvert.ByteArrayToStruct<Level_t>(bandData, (numOba11 + jdx) * bandSiz);
+                    }
+
+                    slm2 allData = new slm2();
+                    ExpandSimple(rec, ref allData, lev, lev11, lev13);
+                    rec.SlmRec.Intervals.Add(allData);
+                }
+            }
+
+            fs.Seek(bi.dataStart + bi.dataLen, SeekOrigin.Begin);
+        }
+
+        private void ProcessBlockNoiseFloor(FileStream fs, RecordInfo rec, BlockInfo bi)
+        {
+            NoiseFloor_t floor = new NoiseFloor_t();
+            int readSize = Math.Min(Marshal.SizeOf(floor), bi.dataLen);
+            byte[] data = new byte[readSize];
+            fs.Read(data, 0, readSize);
+            if (bi.dataLen > readSize)
+            {
+                fs.Seek(bi.dataLen - readSize, SeekOrigin.Current);
+            }
+
+            floor = LDConvert.ByteArrayToStruct<NoiseFloor_t>(data, 0);
+            rec.SlmRec.NoiseFloor = floor;
         }
 
         private void ProcessBlockCalHistory(FileStream fs, RecordInfo rec, BlockInfo bi)

@@ -66,7 +66,7 @@ namespace BrireTo.SelmeVex.LanteNor
 
         public void ReadMetaData(HvmRecord rec, string filename)
         {
-            var recInfoFilename = Path.GetDirectoryName(filename) + @"\" + Path.GetFileNameWithoutExtension(filename) + ".meta";
+            var recInfoFilename = Path.Combine(Path.GetDirectoryName(filename), Path.GetFileNameWithoutExtension(filename) + ".meta");
 
             if (File.Exists(recInfoFilename))
             {

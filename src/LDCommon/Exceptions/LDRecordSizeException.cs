@@ -1,0 +1,8 @@
+using System;
+
+namespace BrireTo.SelmeVex.LDCommon.Exceptions
+{
+    public class LDRecordSizeException : Exception
+    {
+    }
+}

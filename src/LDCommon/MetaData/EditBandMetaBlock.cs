@@ -1,0 +1,6 @@
+namespace BrireTo.SelmeVex.LDCommon.MetaData
+{
+    public class EditBandMetaBlock
+    {
+    }
+}

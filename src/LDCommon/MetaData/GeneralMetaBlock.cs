@@ -1,0 +1,7 @@
+namespace BrireTo.SelmeVex.LDCommon.MetaData
+{
+    public class GeneralMetaBlock
+    {
+        public GeneralInfo GeneralInfo { get; set; } = new GeneralInfo();
+    }
+}
