@@ -31,10 +31,6 @@ namespace BrireTo.SelmeVex.LDCommon.MetaData
                 Tuple.Create(BlockTag.SoundRecordsMetaBlock_Tag, (object)SoundRecordBlock)
             };
 
-            // this_prev of a meta block holds the length of the block before it
-            MetaBlockInfo last = ManifestBlock.BlockList.OrderBy(x => x.Offset).LastOrDefault();
-            uint prevLen = last == null ? 0u : (uint)last.Length;
-
             fs.Seek(0, SeekOrigin.End);
             using (var writer = new BinaryWriter(fs, Encoding.UTF8, true))
             {
@@ -46,8 +42,8 @@ namespace BrireTo.SelmeVex.LDCommon.MetaData
                     }
 
                     long start = fs.Position;
-                    prevLen = WriteBlock(writer, block.Item1, prevLen, JsonConvert.SerializeObject(block.Item2));
-                    ManifestBlock.BlockList.Add(new MetaBlockInfo() { BlockTag = block.Item1, Offset = start, Length = prevLen });
+                    uint length = WriteBlock(writer, block.Item1, 0u, JsonConvert.SerializeObject(block.Item2));
+                    ManifestBlock.BlockList.Add(new MetaBlockInfo() { BlockTag = block.Item1, Offset = start, Length = length });
                 }
 
                 long manifestPos = fs.Position;
