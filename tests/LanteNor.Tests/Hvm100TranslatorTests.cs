@@ -75,6 +75,22 @@ namespace LanteNor.Tests
         }
 
         [Fact]
+        public void TranslateFileComplete_WithoutPeaks_ReadsSamplesPast120()
+        {
+            string path = Path.Combine(dir, "nopeak.bin");
+            File.WriteAllBytes(path, Record(1, new DateTime(2024, 5, 10, 12, 0, 0), 200, 0, false));
+
+            var (reply, info) = new Hvm100Translator().TranslateFileComplete(path, false);
+
+            Assert.Equal(ServiceResponse.Success, reply.Response);
+            HvmRecord rec = Assert.Single(info.RecordList).HvmRec;
+            Assert.Equal(200, rec.HVMSampleData.Count);
+            // Eight bytes a sample without peaks: sample 151 lies in the data section, not wrapped back to sample 31.
+            Assert.Equal(15.00f, rec.HVMSampleData[150].RmsX, 4);
+            Assert.Equal(15.03f, rec.HVMSampleData[150].RmsSum, 4);
+        }
+
+        [Fact]
         public void TranslateFileComplete_MissingFile_ReportsFileNotFound()
         {
             var (reply, info) = new Hvm100Translator().TranslateFileComplete(Path.Combine(dir, "none.bin"), true);
@@ -143,13 +159,13 @@ namespace LanteNor.Tests
             Assert.Equal(400f, rec.PE_Sum, 1);
         }
 
-        private static byte[] Record(byte register, DateTime start, short runSeconds, short aeqX)
+        private static byte[] Record(byte register, DateTime start, short runSeconds, short aeqX, bool storePeak = true)
         {
             var setup = new Setup_t
             {
                 startOfRecord = 52,
                 averaging = (byte)IntervalTimeEnum._1sec,
-                storepeak = (byte)StorePeakEn.True,
+                storepeak = (byte)(storePeak ? StorePeakEn.True : 0),
                 sumX = 100,
                 sumY = 100,
                 sumZ = 100,
@@ -171,12 +187,13 @@ namespace LanteNor.Tests
             };
             var record = new byte[RecordLength];
             ToBytes(setup).CopyTo(record, 0);
+            int values = storePeak ? 8 : 4;
             for (int i = 0; i < runSeconds; i++)
             {
-                // Each interval: RMS and peak of X, Y, Z and sum in hundredths of m/s², from Aeq upwards.
-                for (int v = 0; v < 8; v++)
+                // Each interval: RMS (and peak) of X, Y, Z and sum in hundredths of m/s², from Aeq upwards.
+                for (int v = 0; v < values; v++)
                 {
-                    BitConverter.GetBytes((short)(aeqX + 10 * i + v)).CopyTo(record, 56 + i * 16 + v * 2);
+                    BitConverter.GetBytes((short)(aeqX + 10 * i + v)).CopyTo(record, 56 + (i * values + v) * 2);
                 }
             }
             ToBytes(summary).CopyTo(record, 56 + 1920);

@@ -84,6 +84,17 @@ namespace LanteNor.Tests
         }
 
         [Fact]
+        public void TranslateFileComplete_WholeBodyA8InCmPerS2_ConvertsUnitsOnce()
+        {
+            var (_, info) = new Hvm200Translator().TranslateFileComplete(WriteFile(true, HvmUnits.hvUnitsCMPSS));
+
+            HvmRecord rec = Assert.Single(info.RecordList).HvmRec;
+            Assert.Equal(180f, rec.OvAeqX, 3);
+            // X is the largest axis: 1.4 × 1.8 m/s² over 5 s of 8 h, in cm/s².
+            Assert.Equal(1.4 * 1.8 * Math.Sqrt(5 / 28800.0) * 100, rec.WholeBodyA8, 3);
+        }
+
+        [Fact]
         public void TranslateFileComplete_MissingFile_ReportsFileOpenError()
         {
             var (reply, _) = new Hvm200Translator().TranslateFileComplete(Path.Combine(dir, "none.json"));
@@ -117,7 +128,7 @@ namespace LanteNor.Tests
             return (float)(j + 1 + c / 100.0);
         }
 
-        private string WriteFile(bool withSummary)
+        private string WriteFile(bool withSummary, HvmUnits units = HvmUnits.ms2_A)
         {
             var teds = new JObject();
             foreach (string axis in new[] { "X", "Y", "Z" })
@@ -135,7 +146,7 @@ namespace LanteNor.Tests
             var tags = new JObject
             {
                 ["TAG_DETECTOR_RATE_21"] = (int)IntervalTimeEnum._1sec, ["TAG_OPERATING_MODE_20"] = (int)OperatingMode.hvWholeBody,
-                ["TAG_DISPLAY_UNIT_31"] = (int)HvmUnits.ms2_A, ["TAG_INTEGRATION_32"] = (int)IntMethod.Linear,
+                ["TAG_DISPLAY_UNIT_31"] = (int)units, ["TAG_INTEGRATION_32"] = (int)IntMethod.Linear,
                 ["TAG_DB_REFERENCE_51"] = (int)ReferenceLevel.dB_MPOWER1, ["TAG_HAND_ARM_EXPOSURE_RE_52"] = (int)ExposureRef._8hrs,
                 ["TAG_SENSITIVITY_X_46"] = "9.87e-3", ["TAG_SENSITIVITY_Y_47"] = "1.0e-2", ["TAG_SENSITIVITY_Z_48"] = "1.1e-2",
                 ["TAG_CAL_LEVEL_49"] = "1.0e1", ["TAG_SUM_FACTOR_KX_34"] = 1.4, ["TAG_SUM_FACTOR_KY_35"] = 1.4, ["TAG_SUM_FACTOR_KZ_36"] = 1.0,

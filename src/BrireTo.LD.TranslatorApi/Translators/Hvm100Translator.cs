@@ -396,7 +396,7 @@ namespace BrireTo.SelmeVex.LanteNor
                record.HvmRec.HVMSampleData.Add(item);
                record.HvmRec.TimeStamp.Add(stamp);
                bIndx++;
-               bIndx = (bIndx * 4) * 4 >= MaxDataSectionSize ? 0 : bIndx;
+               bIndx = bIndx * multiplier >= MaxDataSectionSize ? 0 : bIndx;
             }
             result = true;
          }

@@ -355,6 +355,10 @@ namespace BrireTo.SelmeVex.LanteNor
             {
                 var multiplier = (axis == 2 ? 1.0 : 1.4);
                 var Aeq = GetIndexedAeq(record, axis);
+                if (record.SelectedUnits != HvmUnits.hvUnitsMPSS)
+                {
+                    Aeq = ConvertToMpss((float)Aeq, record.dBReference, record.SelectedUnits);
+                }
                 var t_0 = multiplier * Aeq;
                 var A8AED = t_0 * Math.Sqrt(A8RunTime / 28800.0);
                 if (A8AED > maxValue)
