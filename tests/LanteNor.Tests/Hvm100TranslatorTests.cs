@@ -91,6 +91,28 @@ namespace LanteNor.Tests
         }
 
         [Fact]
+        public void TranslateFileComplete_EarlierRecordWithInvalidDate_ReportsInvalidData()
+        {
+            var start = new DateTime(2024, 5, 10, 12, 0, 0);
+            byte[] bad = Record(1, start, 4, 150);
+            // Month 0x13 is no month: the summary section of the first record cannot be read.
+            bad[56 + 1920 + (int)Marshal.OffsetOf<Summary_t>(nameof(Summary_t.Month))] = 0x13;
+            string path = Path.Combine(dir, "baddate.bin");
+            using (var file = new FileStream(path, FileMode.Create))
+            {
+                file.Write(bad);
+                file.Write(Record(2, start.AddMinutes(10), 3, 300));
+            }
+
+            var (reply, info) = new Hvm100Translator().TranslateFileComplete(path, false);
+
+            Assert.Equal(ServiceResponse.InvalidFileData, reply.Response);
+            Assert.Equal(2, info.RecordList.Count);
+            Assert.Empty(info.RecordList[0].HvmRec.HVMSampleData);
+            Assert.Equal(3, info.RecordList[1].HvmRec.HVMSampleData.Count);
+        }
+
+        [Fact]
         public void TranslateFileComplete_MissingFile_ReportsFileNotFound()
         {
             var (reply, info) = new Hvm100Translator().TranslateFileComplete(Path.Combine(dir, "none.bin"), true);

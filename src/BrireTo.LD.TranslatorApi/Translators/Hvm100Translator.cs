@@ -90,6 +90,7 @@ namespace BrireTo.SelmeVex.LanteNor
                      mergeResult = "MergeResult: ";
                   }
 
+                  success = dataFileInfo.RecordList.Count > 0;
                   foreach (HvmRecordInfo recordInfo in dataFileInfo.RecordList)
                   {
                      ReadMetaData(recordInfo.HvmRec, fileName);
@@ -121,12 +122,14 @@ namespace BrireTo.SelmeVex.LanteNor
                         fs.Seek(recordInfo.StartPos + SetupSize + MaxDataSectionSize + FileVersionOffset, SeekOrigin.Begin);
                         result = ProcessLastSection(fs, recordInfo.HvmRec);
                         // Once we have all the data ready (minue translations) then process the data section
-                        success = ProcessDataSection(fs, dataSection, recordInfo);
+                        bool recordParsed = result && ProcessDataSection(fs, dataSection, recordInfo);
 
-                        if (success)
+                        if (recordParsed)
                         {
-                           success = GenerateHandArmA8DAta(recordInfo.HvmRec);
+                           recordParsed = GenerateHandArmA8DAta(recordInfo.HvmRec);
                         }
+                        // One failed record fails the file
+                        success &= recordParsed;
 
                         // Merge the translated Hvm records
                         if (autoMerge && recordNumber > 0)
@@ -484,6 +487,7 @@ namespace BrireTo.SelmeVex.LanteNor
          catch (Exception e)
          {
             string msg = $"Exception occurred during processing of final section of the Hvm data file. Exc: {e.Message}";
+            result = false;
          }
          return result;
       }
