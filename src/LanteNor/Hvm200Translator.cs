@@ -299,7 +299,8 @@ namespace BrireTo.SelmeVex.LanteNor
                   }
                }
 
-               if (bSummarySectionFound)
+               // A warning from the notes (measurement interrupted) is kept
+               if (bSummarySectionFound && reply.Response != ServiceResponse.WARNING)
                {
                   reply.Response = ServiceResponse.SUCCESS;
                   reply.Message = String.Format("Successfully translated file: [{0}].", fileName);

@@ -103,12 +103,20 @@ namespace LanteNor.Tests
         }
 
         [Fact]
-        public void TranslateFileComplete_NoSummary_ReportsWarning()
+        public void TranslateFileComplete_NoSummaryOrInterrupted_ReportsWarning()
         {
             var (reply, _) = new Hvm200Translator().TranslateFileComplete(WriteFile(false));
 
             Assert.Equal(ServiceResponse.WARNING, reply.Response);
             Assert.Equal("No Summary data exists in the file", reply.Message);
+
+            string path = WriteFile(true);
+            File.WriteAllText(path, File.ReadAllText(path).Replace("Overall note", "Measurement interrupted"));
+            var (interrupted, info) = new Hvm200Translator().TranslateFileComplete(path);
+
+            Assert.Equal(ServiceResponse.WARNING, interrupted.Response);
+            Assert.Equal("Measurement interrupted", interrupted.Message);
+            Assert.Equal(1.8f, Assert.Single(info.RecordList).HvmRec.OvAeqX, 4);
         }
 
         [Fact]
