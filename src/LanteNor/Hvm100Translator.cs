@@ -38,7 +38,7 @@ namespace BrireTo.SelmeVex.LanteNor
       /// <returns></returns>
       public override Tuple<ServiceReply, HvmDataFileInfo> TranslateFileComplete(string fileName, bool autoMerge)
       {
-         ServiceReply reply = new ServiceReply((ServiceResponse)(-1), "");
+         ServiceReply reply = new ServiceReply(ServiceResponse.NA, "");
 
          bool result = true;
          HvmDataFileInfo dataFileInfo = null;
@@ -121,12 +121,12 @@ namespace BrireTo.SelmeVex.LanteNor
                         fs.Read(dataSection, 0, size);
                         fs.Seek(recordInfo.StartPos + SetupSize + MaxDataSectionSize + FileVersionOffset, SeekOrigin.Begin);
                         result = ProcessLastSection(fs, recordInfo.HvmRec);
-                        // Once we have all the data ready (minue translations) then process the data section
+                        // Once we have all the data ready (minus translations) then process the data section
                         bool recordParsed = result && ProcessDataSection(fs, dataSection, recordInfo);
 
                         if (recordParsed)
                         {
-                           recordParsed = GenerateHandArmA8DAta(recordInfo.HvmRec);
+                           recordParsed = GenerateHandArmA8Data(recordInfo.HvmRec);
                         }
                         // One failed record fails the file
                         success &= recordParsed;
@@ -171,7 +171,7 @@ namespace BrireTo.SelmeVex.LanteNor
                            else // not merged, these files are non-contiguous
                            {
                               HvmRecord prevRec = dataFileInfo.RecordList[prevRecordNumber].HvmRec;
-                              prevRec.FileRegNum = prevRec.FileRegNum == prevFileRegNum ? prevRec.FileRegNum = $"{prevRec.FileRegNum}" : prevRec.FileRegNum = $"{prevRec.FileRegNum} to {prevFileRegNum}"; // Just update the name of the file
+                              prevRec.FileRegNum = prevRec.FileRegNum == prevFileRegNum ? prevRec.FileRegNum : $"{prevRec.FileRegNum} to {prevFileRegNum}"; // Just update the name of the file
                               prevRecordNumber = recordNumber;
                               newRecordCount++;
                            }
@@ -179,7 +179,7 @@ namespace BrireTo.SelmeVex.LanteNor
                            if (recordNumber == dataFileInfo.RecordList.Count - 1)
                            {
                               HvmRecord prevRec = dataFileInfo.RecordList[prevRecordNumber].HvmRec;
-                              prevRec.FileRegNum = prevRec.FileRegNum == recordInfo.HvmRec.FileRegNum ? prevRec.FileRegNum = $"{prevRec.FileRegNum}" : prevRec.FileRegNum = $"{prevRec.FileRegNum} to {recordInfo.HvmRec.FileRegNum}"; // Just update the name of the file
+                              prevRec.FileRegNum = prevRec.FileRegNum == recordInfo.HvmRec.FileRegNum ? prevRec.FileRegNum : $"{prevRec.FileRegNum} to {recordInfo.HvmRec.FileRegNum}"; // Just update the name of the file
                            }
                         } // End Merge
                      } // End if (result)
@@ -377,23 +377,23 @@ namespace BrireTo.SelmeVex.LanteNor
                var secondsOffset = record.HvmRec.IntervalTime.GetHvmAverageTime() * (i + 1);
                DateTime stamp = record.HvmRec.MeasStartTime.AddSeconds(secondsOffset);
                item.TimeStamp = stamp;
-               item.RmsX = (float)ConvertUnitsFromMps2(HvmConvert.GetLevelInMeters(BitConverter.ToInt16(data, bIndx * multiplier), record.HvmRec.Integration), record.HvmRec, item.TimeStamp.Ticks);
-               item.RmsY = (float)ConvertUnitsFromMps2(HvmConvert.GetLevelInMeters(BitConverter.ToInt16(data, (bIndx * multiplier) + peakDataOffset), record.HvmRec.Integration), record.HvmRec, item.TimeStamp.Ticks);
-               item.RmsZ = (float)ConvertUnitsFromMps2(HvmConvert.GetLevelInMeters(BitConverter.ToInt16(data, (bIndx * multiplier) + (peakDataOffset * 2)), record.HvmRec.Integration), record.HvmRec, item.TimeStamp.Ticks);
-               item.RmsSum = (float)ConvertUnitsFromMps2(HvmConvert.GetLevelInMeters(BitConverter.ToInt16(data, (bIndx * multiplier) + (peakDataOffset * 3)), record.HvmRec.Integration), record.HvmRec, item.TimeStamp.Ticks);
+               item.RmsX = ConvertUnitsFromMps2(HvmConvert.GetLevelInMeters(BitConverter.ToInt16(data, bIndx * multiplier), record.HvmRec.Integration), record.HvmRec, item.TimeStamp.Ticks);
+               item.RmsY = ConvertUnitsFromMps2(HvmConvert.GetLevelInMeters(BitConverter.ToInt16(data, (bIndx * multiplier) + peakDataOffset), record.HvmRec.Integration), record.HvmRec, item.TimeStamp.Ticks);
+               item.RmsZ = ConvertUnitsFromMps2(HvmConvert.GetLevelInMeters(BitConverter.ToInt16(data, (bIndx * multiplier) + (peakDataOffset * 2)), record.HvmRec.Integration), record.HvmRec, item.TimeStamp.Ticks);
+               item.RmsSum = ConvertUnitsFromMps2(HvmConvert.GetLevelInMeters(BitConverter.ToInt16(data, (bIndx * multiplier) + (peakDataOffset * 3)), record.HvmRec.Integration), record.HvmRec, item.TimeStamp.Ticks);
                if (record.HvmRec.StorePeak == StorePeakEn.True)
                {
-                  item.PeakX = (float)ConvertUnitsFromMps2(HvmConvert.GetLevelInMeters(BitConverter.ToInt16(data, (bIndx * multiplier) + 2), record.HvmRec.Integration), record.HvmRec, item.TimeStamp.Ticks);
-                  item.PeakY = (float)ConvertUnitsFromMps2(HvmConvert.GetLevelInMeters(BitConverter.ToInt16(data, (bIndx * multiplier) + 6), record.HvmRec.Integration), record.HvmRec, item.TimeStamp.Ticks);
-                  item.PeakZ = (float)ConvertUnitsFromMps2(HvmConvert.GetLevelInMeters(BitConverter.ToInt16(data, (bIndx * multiplier) + 10), record.HvmRec.Integration), record.HvmRec, item.TimeStamp.Ticks);
-                  item.PeakSum = (float)ConvertUnitsFromMps2(HvmConvert.GetLevelInMeters(BitConverter.ToInt16(data, (bIndx * multiplier) + 14), record.HvmRec.Integration), record.HvmRec, item.TimeStamp.Ticks);
+                  item.PeakX = ConvertUnitsFromMps2(HvmConvert.GetLevelInMeters(BitConverter.ToInt16(data, (bIndx * multiplier) + 2), record.HvmRec.Integration), record.HvmRec, item.TimeStamp.Ticks);
+                  item.PeakY = ConvertUnitsFromMps2(HvmConvert.GetLevelInMeters(BitConverter.ToInt16(data, (bIndx * multiplier) + 6), record.HvmRec.Integration), record.HvmRec, item.TimeStamp.Ticks);
+                  item.PeakZ = ConvertUnitsFromMps2(HvmConvert.GetLevelInMeters(BitConverter.ToInt16(data, (bIndx * multiplier) + 10), record.HvmRec.Integration), record.HvmRec, item.TimeStamp.Ticks);
+                  item.PeakSum = ConvertUnitsFromMps2(HvmConvert.GetLevelInMeters(BitConverter.ToInt16(data, (bIndx * multiplier) + 14), record.HvmRec.Integration), record.HvmRec, item.TimeStamp.Ticks);
                }
                else // No peak data stored in the file, so use 0.1
                {
-                  item.PeakX = (float)0.1;
-                  item.PeakY = (float)0.1;
-                  item.PeakZ = (float)0.1;
-                  item.PeakSum = (float)0.1;
+                  item.PeakX = 0.1f;
+                  item.PeakY = 0.1f;
+                  item.PeakZ = 0.1f;
+                  item.PeakSum = 0.1f;
                }
                record.HvmRec.LimitRmsAndPeak(item); // Clamp the values to the allowed limits
                record.HvmRec.HVMSampleData.Add(item);
@@ -403,9 +403,8 @@ namespace BrireTo.SelmeVex.LanteNor
             }
             result = true;
          }
-         catch (Exception e)
+         catch (Exception)
          {
-            string msg = $"Exception occurred during processing of data section of the Hvm data file. Exc: {e.Message}";
          }
          return result;
       }
@@ -421,7 +420,7 @@ namespace BrireTo.SelmeVex.LanteNor
             // The TimeHistoryIndex counts up to 240 for Harmonics and NOT the sample interval (120), so we have to take the modulus.
             rec.TimeHistoryIndex = summary.TimeHistoryIndex % (rec.StorePeak == StorePeakEn.True ? 4 * 30 : 8 * 30);
 
-            rec.NumberOfWraps = (int)summary.NumberofWraps;
+            rec.NumberOfWraps = summary.NumberofWraps;
             // BCD
             int yearValue = GetDecFromHexByte(summary.Year);
             int monthValue = GetDecFromHexByte(summary.Month);
@@ -469,24 +468,19 @@ namespace BrireTo.SelmeVex.LanteNor
             rec.AeqkY = rec.Sum_Y * rec.OvAeqY;
             rec.AeqkZ = rec.Sum_Z * rec.OvAeqZ;
 
-            var s = summary.RunSeconds;
-            var m = summary.RunMinutes;
-            var h = summary.RunHours;
-            rec.RunTimeSeconds = h * 3600 + m * 60 + s;
+            rec.RunTimeSeconds = summary.RunHours * 3600 + summary.RunMinutes * 60 + summary.RunSeconds;
             if (rec.Mode == OperatingMode.Integrate)
             {
                GetCrestFactorForWholeBody(rec);
                rec.WholeBodyA8 = GetA8ForWholeBody(rec, rec.RunTimeSeconds);
             }
-            var interrupt = summary.RunInterrupted;
-            rec.RunInterrupted = interrupt > 0 ? true : false;
-            rec.FileID = (int)(summary.FileID);
+            rec.RunInterrupted = summary.RunInterrupted > 0;
+            rec.FileID = summary.FileID;
 
             result = true;
          }
-         catch (Exception e)
+         catch (Exception)
          {
-            string msg = $"Exception occurred during processing of final section of the Hvm data file. Exc: {e.Message}";
             result = false;
          }
          return result;

@@ -87,28 +87,24 @@ namespace BrireTo.SelmeVex.LanteNor
 
         protected int GetDecFromHexByte(int value)
         {
-            int hexByte = value;
-            int hbNibbleHI = hexByte / 16;
-            int hbNibbleLO = hexByte - (hbNibbleHI * 0x10);
-            int hbNibbleDual = (hbNibbleHI * 10) + hbNibbleLO;
-            return hbNibbleDual;
+            int highNibble = value / 16;
+            int lowNibble = value - (highNibble * 0x10);
+            return (highNibble * 10) + lowNibble;
         }
 
 
         protected float CombineEq(int srcRunTime, int destRuntime, float srcAeq, float destAeq)
         {
-            double Aeq502_Num = (double)(srcRunTime * srcAeq * srcAeq) + (double)(destRuntime * destAeq * destAeq);
-            double Aeq502_Den = (double)(srcRunTime + destRuntime);
-            destAeq = (float)Math.Sqrt(Aeq502_Num / Aeq502_Den);
-            return destAeq;
+            double numerator = (double)(srcRunTime * srcAeq * srcAeq) + (double)(destRuntime * destAeq * destAeq);
+            double denominator = srcRunTime + destRuntime;
+            return (float)Math.Sqrt(numerator / denominator);
         }
 
-        protected float CombineVDV(float srcAeq, float destAeq)
+        protected float CombineVDV(float srcVdv, float destVdv)
         {
-            double Aeq502_Num = Math.Pow((double)srcAeq, (double)4);
-            double Aeq502_Den = Math.Pow((double)destAeq, (double)4);
-            destAeq = (float)Math.Pow(Aeq502_Num + Aeq502_Den, 0.25);
-            return destAeq;
+            double srcFourthPower = Math.Pow(srcVdv, 4);
+            double destFourthPower = Math.Pow(destVdv, 4);
+            return (float)Math.Pow(srcFourthPower + destFourthPower, 0.25);
         }
 
         protected void MergeOverallMetrics(HvmRecord srcRec, HvmRecord destRec)
@@ -157,9 +153,9 @@ namespace BrireTo.SelmeVex.LanteNor
             }
         }
 
-        protected bool GenerateHandArmA8DAta(HvmRecord record)
+        protected bool GenerateHandArmA8Data(HvmRecord record)
         {
-            return (GetA8ForHandArm(record));
+            return GetA8ForHandArm(record);
         }
 
         protected bool GetA8ForHandArm(HvmRecord record)
@@ -206,10 +202,10 @@ namespace BrireTo.SelmeVex.LanteNor
             return result;
         }
 
-        protected static double GetIndexedAeq(HvmRecord record, object index)
+        protected static double GetIndexedAeq(HvmRecord record, int axis)
         {
             double result = 0;
-            switch ((int)index)
+            switch (axis)
             {
                 case 0:
                     result = record.OvAeqX;
@@ -265,7 +261,7 @@ namespace BrireTo.SelmeVex.LanteNor
         {
             if (units != HvmUnits.hvUnitsMPSS)
             {
-                Aeq = (float)(ConvertToMpss(Aeq, dbRef, units));
+                Aeq = ConvertToMpss(Aeq, dbRef, units);
             }
             
             return (float)(Math.Round(Math.Pow((GetExpRef(expRef) / Aeq), 2) * 8 * 1000) / 1000);
@@ -275,7 +271,7 @@ namespace BrireTo.SelmeVex.LanteNor
         {
             if (units != HvmUnits.hvUnitsMPSS)
             {
-                A8 = (float)(ConvertToMpss(A8, dbRef, units));
+                A8 = ConvertToMpss(A8, dbRef, units);
             }
             
             return (float)(Math.Pow(A8 / GetExpRef(expRef), 2) * 100);
@@ -292,7 +288,7 @@ namespace BrireTo.SelmeVex.LanteNor
             {
                 if (units != HvmUnits.hvUnitsMPSS)
                 {
-                    Aeq = (float)(ConvertToMpss(Aeq, dbRef, units));
+                    Aeq = ConvertToMpss(Aeq, dbRef, units);
                 }
                 
                 result = Math.Sqrt(runTime / (hours * 3600)) * Aeq;
@@ -359,11 +355,11 @@ namespace BrireTo.SelmeVex.LanteNor
                 {
                     Aeq = ConvertToMpss((float)Aeq, record.dBReference, record.SelectedUnits);
                 }
-                var t_0 = multiplier * Aeq;
-                var A8AED = t_0 * Math.Sqrt(A8RunTime / 28800.0);
-                if (A8AED > maxValue)
+                var weightedAeq = multiplier * Aeq;
+                var axisA8 = weightedAeq * Math.Sqrt(A8RunTime / 28800.0);
+                if (axisA8 > maxValue)
                 {
-                    maxValue = A8AED;
+                    maxValue = axisA8;
                 }
             }
             return ConvertUnitsFromMps2((float)maxValue, record);
@@ -420,7 +416,7 @@ namespace BrireTo.SelmeVex.LanteNor
                     break;
 
                 case HvmUnits.hvUnitsFPSS:
-                    result = (float)((result * 9.80665f) / 32.174f);
+                    result = (result * 9.80665f) / 32.174f;
                     break;
 
                 case HvmUnits.hvUnitsIPSS:
