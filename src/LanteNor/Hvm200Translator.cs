@@ -64,7 +64,7 @@ namespace BrireTo.SelmeVex.LanteNor
                // STEP 1 - Read the hvm file meta data
                ReadMetaData(hvmRecordInfo.HvmRec, fileName);
 
-               JObject jlmeta = null;
+               JObject jsonSection = null;
                using (StreamReader jsonFile = new StreamReader(fileName))
                {
                   String jsonData = "";
@@ -83,7 +83,7 @@ namespace BrireTo.SelmeVex.LanteNor
                   // STEP 2 - Read the header section. Store a refrence in the HVM record to get the minimum set of 
                   try
                   {
-                     jlmeta = JObject.Parse(jsonData);
+                     jsonSection = JObject.Parse(jsonData);
                   }
                   catch
                   {
@@ -93,11 +93,10 @@ namespace BrireTo.SelmeVex.LanteNor
                   if (success)
                   {
                      // Extract meta-data for this record
-                     JObject header = (JObject)jlmeta["Header"];
+                     JObject header = (JObject)jsonSection["Header"];
 
                      // Time Stamp is in seconds since January 1, 1970
-                     DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-                     hvmRecordInfo.HvmRec.MeasStartTime = epoch.AddSeconds((double)header["StartDateTime"]);
+                     hvmRecordInfo.HvmRec.MeasStartTime = SlmConstants.Epoch.AddSeconds((double)header["StartDateTime"]);
                      hvmRecordInfo.HvmRec.Model = (string)header["UnitName"];
                      hvmRecordInfo.HvmRec.FwVersion = (string)header["Version"];
                      hvmRecordInfo.HvmRec.SerialNumber = (string)header["SerialNum"];
@@ -144,24 +143,24 @@ namespace BrireTo.SelmeVex.LanteNor
                         hvmRecordInfo.HvmRec.TedsData.Z_axis.Valid = false;
                      }
 
-                     if (jlmeta["CalCheck"] != null)
+                     if (jsonSection["CalCheck"] != null)
                      {
-                        hvmRecordInfo.HvmRec.CalCheck = jlmeta["CalCheck"].ToString().Replace("\r\n", "");
+                        hvmRecordInfo.HvmRec.CalCheck = jsonSection["CalCheck"].ToString().Replace("\r\n", "");
                      }
 
                      // Extract time history column widths
                      // Store these in a static structure that will get accessed when
                      // processing the time history section (STEP 3).
-                     if (jlmeta["TimeHistoryColumns"] != null)
+                     if (jsonSection["TimeHistoryColumns"] != null)
                      {
-                        H2Index.Layout = jlmeta["TimeHistoryColumns"];
+                        H2Index.Layout = jsonSection["TimeHistoryColumns"];
                      }
 
                      // Extract meta-data for the setup section
-                     success = ProcessSetupSection(jlmeta, hvmRecordInfo.HvmRec);
+                     success = ProcessSetupSection(jsonSection, hvmRecordInfo.HvmRec);
                      if (success)
                      {
-                        success = ProcessCalCheckSection(jlmeta, hvmRecordInfo.HvmRec);
+                        success = ProcessCalCheckSection(jsonSection, hvmRecordInfo.HvmRec);
 
                         if (success)
                         {
@@ -174,7 +173,6 @@ namespace BrireTo.SelmeVex.LanteNor
                            // The file is read into a StreamReader.  One line is read in as it is used to determine if the time history section has entries
                            string bufLine = line.StartsWith("\"TimeHistory\":") ? line : jsonFile.ReadLine();
                            line = String.Empty;
-                           string temp_Line = String.Empty;
 
                            int numberOfBlocks = 0;
 
@@ -183,22 +181,17 @@ namespace BrireTo.SelmeVex.LanteNor
                            // When the Summary line is detected, the function returns
                            StringBuilder rawDataString = new StringBuilder();
 
-                           // Flag to determine if columns need to be advanced in "TimeHistory" section
-                           // This flag is set to false after the first pass, so it is only checked once
-                           bool checkAdvanceCols = true;
-                           // quick sanity check to make sure we are not missing lines. This might not always work, 
-                           // as we cannot seek a file stream in the middle of reading lines. But it's useful for 
-                           // debugging.
-                           long fileLength = jsonFile.BaseStream.Length / 100;
+                           // Bytes in one percent of the file, for the progress reports
+                           long bytesPerPercent = jsonFile.BaseStream.Length / 100;
                            progressTracker += bufLine.Length;
-                           while (String.IsNullOrEmpty(temp_Line) & success && !isReadingData)
+                           while (success && !isReadingData)
                            {
                               rawDataString.Clear();
                               bool isFirstLine = true;
                               rawDataString.Append("{" + bufLine);
                               numberOfBlocks = 0;
 
-                              while ((numberOfBlocks < TH_BLOCK_SIZE && String.IsNullOrEmpty(temp_Line)) & success && !isReadingData)
+                              while (numberOfBlocks < TH_BLOCK_SIZE && success && !isReadingData)
                               {
                                  // Read the next line
                                  line = jsonFile.ReadLine();
@@ -212,10 +205,6 @@ namespace BrireTo.SelmeVex.LanteNor
                                     }
                                     else if (isFirstLine)
                                     {
-                                       if (checkAdvanceCols)
-                                       {
-                                          checkAdvanceCols = false;
-                                       }
                                        if (line[0] == ',')
                                        {
                                           rawDataString.Append(line.Substring(1));
@@ -246,11 +235,11 @@ namespace BrireTo.SelmeVex.LanteNor
                                  rawDataString.Replace("inf", "-99.9");
                                  rawDataString.Replace("nan", "-99.9");
 
-                                 jlmeta = JObject.Parse(rawDataString.ToString());
-                                 success = ProcessDataBlock(jlmeta, hvmRecordInfo.HvmRec);
+                                 jsonSection = JObject.Parse(rawDataString.ToString());
+                                 success = ProcessDataBlock(jsonSection, hvmRecordInfo.HvmRec);
                                  if (ProgressReporter != null)
                                  {
-                                    double percentage = (double)progressTracker / (double)fileLength;
+                                    double percentage = (double)progressTracker / bytesPerPercent;
                                     Console.WriteLine("Percentage: " + percentage.ToString());
                                     ProgressReporter((int)percentage);
                                  }
@@ -274,25 +263,24 @@ namespace BrireTo.SelmeVex.LanteNor
 
                               // STEP 4 - Extract Header information and Summary data chunk (last entry in data)
                               rawDataString.Clear();
-                              rawDataString.Append("{" + temp_Line);
+                              rawDataString.Append("{");
                               rawDataString.Append(jsonFile.ReadToEnd());
 
                               rawDataString.Replace("inf", "-99.9");
                               rawDataString.Replace("nan", "-99.9");
 
-                              jlmeta = JObject.Parse(rawDataString.ToString());
+                              jsonSection = JObject.Parse(rawDataString.ToString());
 
                               // Notes, editbands, and summary may not exist in file.
                               // If it does not exist, the file cannot be loaded.
                               // Meter Notes Section
-                              bSummarySectionFound = true;
-                              bSummarySectionFound = ProcessNotesSection(jlmeta, hvmRecordInfo.HvmRec, ref reply) & bSummarySectionFound;
+                              bSummarySectionFound = ProcessNotesSection(jsonSection, hvmRecordInfo.HvmRec, ref reply);
 
                               // EditBands Section
-                              bSummarySectionFound = ProcessEditBandsSection(jlmeta, hvmRecordInfo.HvmRec) & bSummarySectionFound;
+                              bSummarySectionFound = ProcessEditBandsSection(jsonSection, hvmRecordInfo.HvmRec) & bSummarySectionFound;
 
                               // Summary Section
-                              bSummarySectionFound = ProcessSummarySection(jlmeta, hvmRecordInfo.HvmRec, ref reply) & bSummarySectionFound;
+                              bSummarySectionFound = ProcessSummarySection(jsonSection, hvmRecordInfo.HvmRec, ref reply) & bSummarySectionFound;
                            }
                         }
                      }
@@ -308,13 +296,13 @@ namespace BrireTo.SelmeVex.LanteNor
                else if (String.Empty == reply.Message)
                {
                   reply.Response = ServiceResponse.ERROR_MALFORMED_FILE;
-                  reply.Message = String.Format("File contains invalid data.");
+                  reply.Message = "File contains invalid data.";
                }
             }
             catch (OutOfMemoryException)
             {
                reply.Response = ServiceResponse.ERROR_MEMORY;
-               reply.Message = String.Format("An 'Out of Memory' error occurred during file translation. The file was not successfully translated.");
+               reply.Message = "An 'Out of Memory' error occurred during file translation. The file was not successfully translated.";
             }
             catch (Exception exc)
             {
@@ -326,7 +314,7 @@ namespace BrireTo.SelmeVex.LanteNor
                else if (exc.Message.Contains("OutOfMemoryException"))
                {
                   reply.Response = ServiceResponse.ERROR_MEMORY;
-                  reply.Message = String.Format("An 'Out of Memory' error occurred during file translation. The file was not successfully translated.");
+                  reply.Message = "An 'Out of Memory' error occurred during file translation. The file was not successfully translated.";
                }
                else
                {
@@ -426,8 +414,8 @@ namespace BrireTo.SelmeVex.LanteNor
 
                if ((jslocal["TAG_EXPOSURELIMIT_65"] != null) && (jslocal["TAG_EXPOSUREACTION_66"] != null))
                {
-                  rec.ExposureAction = (double)ConvertUnitsFromMps2((float)jslocal["TAG_EXPOSUREACTION_66"], rec);
-                  rec.ExposureLimit = (double)ConvertUnitsFromMps2((float)jslocal["TAG_EXPOSURELIMIT_65"], rec);
+                  rec.ExposureAction = ConvertUnitsFromMps2((float)jslocal["TAG_EXPOSUREACTION_66"], rec);
+                  rec.ExposureLimit = ConvertUnitsFromMps2((float)jslocal["TAG_EXPOSURELIMIT_65"], rec);
                }
 
                rec.FullOba = (bool)jslocal["TAG_FULL_OCTAVE_54"];
@@ -472,9 +460,8 @@ namespace BrireTo.SelmeVex.LanteNor
                JArray after = (JArray)json["CalCheck"]["CalAfter"];
 
                // Time Stamp is in seconds since January 1, 1970
-               DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
                rec.CalCheckBefore.OrginalString = JsonArrayToString((JArray)json["CalCheck"]["CalBefore"]);
-               rec.CalCheckBefore.timestamp = epoch.AddSeconds((double)before[0]);
+               rec.CalCheckBefore.timestamp = SlmConstants.Epoch.AddSeconds((double)before[0]);
                rec.CalCheckBefore.reference = (double)before[1];
                rec.CalCheckBefore.xRms = (double)before[2];
                rec.CalCheckBefore.yRms = (double)before[3];
@@ -484,7 +471,7 @@ namespace BrireTo.SelmeVex.LanteNor
                rec.CalCheckBefore.zResult = (CalCheckResult)((((byte)before[11]) & 0x30) >> 4);
 
                rec.CalCheckAfter.OrginalString = JsonArrayToString((JArray)json["CalCheck"]["CalAfter"]);
-               rec.CalCheckAfter.timestamp = epoch.AddSeconds((double)after[0]);
+               rec.CalCheckAfter.timestamp = SlmConstants.Epoch.AddSeconds((double)after[0]);
                rec.CalCheckAfter.reference = (double)after[1];
                rec.CalCheckAfter.xRms = (double)after[2];
                rec.CalCheckAfter.yRms = (double)after[3];
@@ -496,9 +483,8 @@ namespace BrireTo.SelmeVex.LanteNor
          }
          catch (Exception exc)
          {
-            string message = exc.Message;
             success = false;
-            Console.WriteLine(String.Format("Failed to translate Calibration Check section: {0}", message));
+            Console.WriteLine(String.Format("Failed to translate Calibration Check section: {0}", exc.Message));
          }
 
          return success;
@@ -596,9 +582,8 @@ namespace BrireTo.SelmeVex.LanteNor
          }
          catch (Exception exc)
          {
-            string message = exc.Message;
             retVal = false;
-            Console.WriteLine(String.Format("Error occurred while processing Summary data: {0}", message));
+            Console.WriteLine(String.Format("Error occurred while processing Summary data: {0}", exc.Message));
          }
 
          return retVal;
@@ -618,7 +603,7 @@ namespace BrireTo.SelmeVex.LanteNor
                foreach (JToken token in editbands)
                {
                   EditBandData data = new EditBandData();
-                  data.EditBadType = (int)token["Type"];
+                  data.EditBandType = (int)token["Type"];
 
                   if (token["Offset"] != null)
                   {
@@ -638,9 +623,8 @@ namespace BrireTo.SelmeVex.LanteNor
          }
          catch (Exception exc)
          {
-            string message = exc.Message;
             retVal = false;
-            Console.WriteLine(String.Format("Error occurred while processing EditBands data: {0}", message));
+            Console.WriteLine(String.Format("Error occurred while processing EditBands data: {0}", exc.Message));
          }
 
          return retVal;
@@ -657,8 +641,7 @@ namespace BrireTo.SelmeVex.LanteNor
             if (jSummary != null)
             {
                // Time Stamp is in seconds since January 1, 1970
-               DateTime startTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-               DateTime finishTime = startTime.AddSeconds((double)jSummary["FinishTime"]);
+               DateTime finishTime = SlmConstants.Epoch.AddSeconds((double)jSummary["FinishTime"]);
                rec.Duration = (int)(finishTime - rec.MeasStartTime).TotalSeconds;
 
                rec.OvAeqX = ConvertUnitsFromMps2((float)jSummary["AeqX"], rec);
@@ -765,7 +748,7 @@ namespace BrireTo.SelmeVex.LanteNor
             else
             {
                retVal = false;
-               Console.WriteLine(String.Format("No Summary data exists in the file"));
+               Console.WriteLine("No Summary data exists in the file");
                if (reply.Message == string.Empty)
                {
                   reply.Message = "No Summary data exists in the file";
@@ -775,9 +758,8 @@ namespace BrireTo.SelmeVex.LanteNor
          }
          catch (Exception exc)
          {
-            string message = exc.Message;
             retVal = false;
-            Console.WriteLine(String.Format("Error occurred while processing Summary data: {0}", message));
+            Console.WriteLine(String.Format("Error occurred while processing Summary data: {0}", exc.Message));
          }
 
          return retVal;
@@ -877,9 +859,8 @@ namespace BrireTo.SelmeVex.LanteNor
                }
             }
          }
-         catch (Exception exc)
+         catch (Exception)
          {
-            string message = String.Format("Exception occurred during processing of data section of the Hvm data file. Exc: {0}", exc.Message);
             retVal = false;
          }
 
@@ -898,16 +879,15 @@ namespace BrireTo.SelmeVex.LanteNor
          // first get the reported interval time, this helps 
          // in identifying cases where we drop lines and/or get duplicate
          // lines.
-         int reportedInterval_ = rec.IntervalTime.GetHvmAverageTime();
+         int reportedInterval = rec.IntervalTime.GetHvmAverageTime();
          int numLines = timeHistory.Count;
          if (numLines > 0)
          {
-            DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-            DateTime firstTimeStamp = epoch.AddSeconds((double)timeHistory[0][0]);
-            DateTime lastTimeStamp = epoch.AddSeconds((double)timeHistory[timeHistory.Count - 1][0]);
+            DateTime firstTimeStamp = SlmConstants.Epoch.AddSeconds((double)timeHistory[0][0]);
+            DateTime lastTimeStamp = SlmConstants.Epoch.AddSeconds((double)timeHistory[timeHistory.Count - 1][0]);
 
-            int totalExpectedLines = (int)(((lastTimeStamp - firstTimeStamp).TotalSeconds / reportedInterval_) + 1 +
-               (((lastTimeStamp - firstTimeStamp).TotalSeconds % reportedInterval_) > 0 ? 1 : 0));
+            int totalExpectedLines = (int)(((lastTimeStamp - firstTimeStamp).TotalSeconds / reportedInterval) + 1 +
+               (((lastTimeStamp - firstTimeStamp).TotalSeconds % reportedInterval) > 0 ? 1 : 0));
             if (numLines != totalExpectedLines)
             {
                if (numLines < totalExpectedLines)
@@ -915,13 +895,13 @@ namespace BrireTo.SelmeVex.LanteNor
                   retVal = true;
                   for (int i = 1; i < numLines; ++i)
                   {
-                     DateTime prev = epoch.AddSeconds((double)timeHistory[i - 1][0]);
-                     DateTime current = epoch.AddSeconds((double)timeHistory[i][0]);
+                     DateTime prev = SlmConstants.Epoch.AddSeconds((double)timeHistory[i - 1][0]);
+                     DateTime current = SlmConstants.Epoch.AddSeconds((double)timeHistory[i][0]);
 
-                     if (0 != DateTime.Compare(prev.AddSeconds(reportedInterval_), current))
+                     if (0 != DateTime.Compare(prev.AddSeconds(reportedInterval), current))
                      {
                         // ok we have a missing sample
-                        int numDropped = (int)((current - prev).TotalSeconds / reportedInterval_) - 1;
+                        int numDropped = (int)((current - prev).TotalSeconds / reportedInterval) - 1;
                         string message = String.Format("There is/are {0} missing sample(s) from {1} to {2}",
                            numDropped, prev.ToString("yyyy-MMM-dd  HH:mm:ss"), current.ToString("yyyy-MMM-dd  HH:mm:ss"));
 
@@ -934,7 +914,7 @@ namespace BrireTo.SelmeVex.LanteNor
                else
                {
                   retVal = true;
-                  string message = String.Format("There appears to be duplicated samples");
+                  string message = "There appears to be duplicated samples";
                   var note = new MeterAnnotation(firstTimeStamp, AnnotationTypes.BRIRETO);
                   note.Append(message);
                   rec.MeterNotesList.Add(note);
@@ -948,25 +928,25 @@ namespace BrireTo.SelmeVex.LanteNor
       /// <summary>
       /// Process the json file Time History section to locate and extract the OBA records.
       /// </summary>
-      /// <param name="TimeHistory">JArray time history entries</param>
+      /// <param name="timeHistory">JArray time history entries</param>
       /// <param name="interval">Index in the time history for the specified interval</param>
       /// <param name="binStartIndex">oba bin start index</param>
-      /// <param name="binCount">oba bin count</param>
+      /// <param name="binIndex">oba bin index</param>
       /// <param name="rec">hvm record</param>
       /// <returns></returns>
-      private static H2ObaBin InsertDataIntoObaBin(JArray TimeHistory, int interval, int binStartIndex, int binCount, HvmRecord rec)
+      private static H2ObaBin InsertDataIntoObaBin(JArray timeHistory, int interval, int binStartIndex, int binIndex, HvmRecord rec)
       {
          H2ObaBin binData = new H2ObaBin();
 
          try
          {
-            binData.RmsX = ConvertUnitsFromMps2((float)TimeHistory[interval][binStartIndex + 6 * binCount], rec);
-            binData.RmsY = ConvertUnitsFromMps2((float)TimeHistory[interval][binStartIndex + 6 * binCount + 1], rec);
-            binData.RmsZ = ConvertUnitsFromMps2((float)TimeHistory[interval][binStartIndex + 6 * binCount + 2], rec);
+            binData.RmsX = ConvertUnitsFromMps2((float)timeHistory[interval][binStartIndex + 6 * binIndex], rec);
+            binData.RmsY = ConvertUnitsFromMps2((float)timeHistory[interval][binStartIndex + 6 * binIndex + 1], rec);
+            binData.RmsZ = ConvertUnitsFromMps2((float)timeHistory[interval][binStartIndex + 6 * binIndex + 2], rec);
 
-            binData.PeakX = ConvertUnitsFromMps2((float)TimeHistory[interval][binStartIndex + 6 * binCount + 3], rec);
-            binData.PeakY = ConvertUnitsFromMps2((float)TimeHistory[interval][binStartIndex + 6 * binCount + 4], rec);
-            binData.PeakZ = ConvertUnitsFromMps2((float)TimeHistory[interval][binStartIndex + 6 * binCount + 5], rec);
+            binData.PeakX = ConvertUnitsFromMps2((float)timeHistory[interval][binStartIndex + 6 * binIndex + 3], rec);
+            binData.PeakY = ConvertUnitsFromMps2((float)timeHistory[interval][binStartIndex + 6 * binIndex + 4], rec);
+            binData.PeakZ = ConvertUnitsFromMps2((float)timeHistory[interval][binStartIndex + 6 * binIndex + 5], rec);
 
             if (binData.RmsX == -1)
             {
@@ -980,8 +960,7 @@ namespace BrireTo.SelmeVex.LanteNor
          }
          catch (Exception exc)
          {
-            string message = exc.Message;
-            Console.WriteLine(String.Format("Error occurred while inserting OBA data into H2ObaBin structure: {0}", message));
+            Console.WriteLine(String.Format("Error occurred while inserting OBA data into H2ObaBin structure: {0}", exc.Message));
          }
 
          return binData;

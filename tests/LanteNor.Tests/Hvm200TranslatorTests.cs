@@ -71,7 +71,7 @@ namespace LanteNor.Tests
             Assert.Equal(2, rec.EditBands.Count);
             Assert.Equal("band one", rec.EditBands[0].Tooltip);
             Assert.Equal(0.5, rec.EditBands[0].Offset);
-            Assert.Equal(2, rec.EditBands[1].EditBadType);
+            Assert.Equal(2, rec.EditBands[1].EditBandType);
             Assert.Equal(0, rec.EditBands[1].Offset);
 
             Assert.Equal(1.8f, rec.OvAeqX, 4);

@@ -59,7 +59,7 @@ namespace BrireTo.SelmeVex.LDCommon.Legacy
 
     public class EditBandData
     {
-        public int EditBadType { get; set; }
+        public int EditBandType { get; set; }
         public double Offset { get; set; }
         public double Start { get; set; }
         public double Width { get; set; }
