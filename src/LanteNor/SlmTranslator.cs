@@ -81,7 +81,7 @@ namespace BrireTo.SelmeVex.LanteNor
 
         public Tuple<ServiceReply, DataFileInfo> TranslateFileComplete(string fileName, bool propsOnly)
         {
-            ServiceReply reply = new ServiceReply((ServiceResponse)(-1), string.Empty);
+            ServiceReply reply = new ServiceReply(ServiceResponse.NA, string.Empty);
 
             var dataFiles = new DataFileInfo();
             if (!File.Exists(fileName))
@@ -123,9 +123,8 @@ namespace BrireTo.SelmeVex.LanteNor
                         }
                     }
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    string sMsg = ex.Message;
                     Thread.Sleep(nRetryDelayMilliSec); // milliseconds
                 }
 
@@ -213,9 +212,8 @@ namespace BrireTo.SelmeVex.LanteNor
                             nTotalBytesCopied += nBytesRead;
                         }
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
-                        string ew = ex.Message;
                         newFileName = newFileName.Insert(newFileName.IndexOf(".ldbin"), "_TOO_LARGE");
                         fi = new FileInfo(newFileName);
                         using (var writer2 = new BinaryWriter(fi.Open(FileMode.Create, FileAccess.ReadWrite, FileShare.Read)))
@@ -258,7 +256,7 @@ namespace BrireTo.SelmeVex.LanteNor
                             if (tuple1.Item2)
                             {
                                 // We only need to read the old meta (.meta) file if the ldbin file itself does not have an embdded general info block.
-                                BrireTo.SelmeVex.LDCommon.MetaData.GeneralInfo generalInfo = ReadMetaData(rec.SlmRec, fileName, true);
+                                GeneralInfo generalInfo = ReadMetaData(rec.SlmRec, fileName, true);
                                 if (generalInfo != null)
                                 {
                                     rec.SlmRec.MetaRec.GeneralBlock = new MetaData.GeneralMetaBlock() { GeneralInfo = generalInfo };
@@ -303,29 +301,25 @@ namespace BrireTo.SelmeVex.LanteNor
                     }
                 }
             }
-            catch (OutOfMemoryException oom)
+            catch (OutOfMemoryException)
             {
-                string er = oom.Message;
                 reply.Response = ServiceResponse.OutOfMemoryException;
                 reply.Message = "Translate file: [" + fileName + "]: Fail - 'Out of Memory' exception.";
             }
             catch (LDRecordSizeException lrs)
             {
-                string er = lrs.Message;
                 reply.Response = ServiceResponse.BadLdBin;
-                reply.Message = "Translate file: [" + fileName + "]: Fail - " + er + ".";
+                reply.Message = "Translate file: [" + fileName + "]: Fail - " + lrs.Message + ".";
             }
             catch (LDObsoleteFirmwareException lof)
             {
-                string er = lof.Message;
                 reply.Response = ServiceResponse.ObsoleteFirmware;
-                reply.Message = "Translate file: [" + fileName + "]: Fail - " + er + ".";
+                reply.Message = "Translate file: [" + fileName + "]: Fail - " + lof.Message + ".";
             }
             catch (Exception ex)
             {
-                string er = ex.Message;
                 reply.Response = ServiceResponse.InvalidData;
-                reply.Message = "Translate file: [" + fileName + "]: Fail - Unknown exception." + Environment.NewLine + "Exception message: " + er + ".";
+                reply.Message = "Translate file: [" + fileName + "]: Fail - Unknown exception." + Environment.NewLine + "Exception message: " + ex.Message + ".";
             }
             finally
             {
@@ -348,11 +342,11 @@ namespace BrireTo.SelmeVex.LanteNor
                 fs.Seek(_manifestTokenOffset, SeekOrigin.End);
                 fs.Read(data, 0, IntSize);
                 int nMarker = BitConverter.ToInt32(data, 0);
-                if (1296454484 == nMarker)
+                if (MetaRecord.ManifestMarker == nMarker)
                 {
                     fs.Read(data, 0, IntSize);
-                    int nManifestOffest = BitConverter.ToInt32(data, 0);
-                    fs.Seek(nManifestOffest, SeekOrigin.End);
+                    int nManifestOffset = BitConverter.ToInt32(data, 0);
+                    fs.Seek(nManifestOffset, SeekOrigin.End);
 
                     if (ValidateManifestHeader(fs, ref bh, nHdrSiz))
                     {
@@ -369,9 +363,8 @@ namespace BrireTo.SelmeVex.LanteNor
                 mmb.EndOfMeterDataPos = rec.EndPos;
                 mmb.NextMetaBlockPos = rec.EndPos;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string s = ex.Message;
             }
             return new Tuple<ManifestMetaBlock, bool>(mmb, bCreateManifest);
         }
@@ -380,7 +373,7 @@ namespace BrireTo.SelmeVex.LanteNor
         private bool ValidateManifestHeader(FileStream fs, ref BlockHeader_t bh, int siz)
         {
             bool bRet = ReadBlockHeader(fs, ref bh, siz, BlockTag.ManifestBlock_Tag);
-            bRet = bRet ? 1296454484u == bh.this_prev : bRet;
+            bRet = bRet ? MetaRecord.ManifestMarker == bh.this_prev : bRet;
             return bRet;
         }
 
@@ -476,9 +469,9 @@ namespace BrireTo.SelmeVex.LanteNor
         }
 
 
-        private BrireTo.SelmeVex.LDCommon.MetaData.GeneralInfo ReadMetaData(SlmRecord rec, string filename, bool deleteMetaFile = false)
+        private GeneralInfo ReadMetaData(SlmRecord rec, string filename, bool deleteMetaFile = false)
         {
-            BrireTo.SelmeVex.LDCommon.MetaData.GeneralInfo genInfo = null;
+            GeneralInfo genInfo = null;
 
             string metaFilename = Path.Combine(Path.GetDirectoryName(filename), Path.GetFileNameWithoutExtension(filename) + ".meta");
             try
@@ -500,7 +493,7 @@ namespace BrireTo.SelmeVex.LanteNor
                     rec.JobDescription = (string)o?["JobDescription"];
                     rec.Note = (string)o?["Note"];
 
-                    genInfo = new BrireTo.SelmeVex.LDCommon.MetaData.GeneralInfo()
+                    genInfo = new GeneralInfo()
                     {
                         User = rec.User,
                         Location = rec.Location,
@@ -521,7 +514,7 @@ namespace BrireTo.SelmeVex.LanteNor
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
 
             }
@@ -826,10 +819,9 @@ namespace BrireTo.SelmeVex.LanteNor
 
                         if (((BlockTag.AudioData_Tag == bi.type) && !abi.valid))
                         {
-                            long lPosn = fs.Position;
-                            if (FindNextValidBlockHeader(fs, rec.EndPos, ref bh, bi.lastType, out lPosn))
+                            if (FindNextValidBlockHeader(fs, rec.EndPos, ref bh, bi.lastType, out _))
                             {
-                                fs.Seek(lPosn - nHdrSiz - lPosn, SeekOrigin.Current);
+                                fs.Seek(-nHdrSiz, SeekOrigin.Current);
                             }
                             lCurrPos = fs.Position;
                             continue;
@@ -865,10 +857,9 @@ namespace BrireTo.SelmeVex.LanteNor
                 {
                     failedTag = bi.lastType;
 
-                    long lPosn = fs.Position;
-                    if (FindNextValidBlockHeader(fs, rec.EndPos, ref bh, bi.lastType, out lPosn))
+                    if (FindNextValidBlockHeader(fs, rec.EndPos, ref bh, bi.lastType, out _))
                     {
-                        fs.Seek(lPosn - nHdrSiz - lPosn, SeekOrigin.Current);
+                        fs.Seek(-nHdrSiz, SeekOrigin.Current);
                         lCurrPos = fs.Position;
                     }
                     else if ((bi.lastType == BlockTag.AudioData_Tag) ||
@@ -1004,9 +995,8 @@ namespace BrireTo.SelmeVex.LanteNor
                     msg = string.Empty;
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string s = ex.Message;
             }
 
             return msg;
@@ -1061,14 +1051,14 @@ namespace BrireTo.SelmeVex.LanteNor
         {
             int nOrder = 1;
 
-            bool isPption = (rec.PurOptions & 16u) > 0 &&
+            bool isEventOption = (rec.PurOptions & 16u) > 0 &&
                             (rec.UserProperties.OptionsMask.data & 16u) > 0 &&
                             (rec.MeasProperties.ExceedanceHistoryEnable.data > 0);
-            bool isThPption = (rec.PurOptions & 16416u) > 0 &&
+            bool isTimeHistoryOption = (rec.PurOptions & 16416u) > 0 &&
                               (rec.UserProperties.OptionsMask.data & 16416u) > 0 &&
                               (rec.MeasProperties.TimeHistoryEnable.data > 0);
-            bool isMtPption = (rec.PurOptions & (uint)PurItems.Maximums) > 0 && (rec.UserProperties.OptionsMask.data & (uint)THistOptionsMask.SpectraHist) > 0 && rec.MeasProperties.MeasurementHistoryEnable.data > 0;
-            bool isExTHPption = (rec.PurOptions & 16u) > 0 &&
+            bool isMeasHistoryOption = (rec.PurOptions & (uint)PurItems.Maximums) > 0 && (rec.UserProperties.OptionsMask.data & (uint)THistOptionsMask.SpectraHist) > 0 && rec.MeasProperties.MeasurementHistoryEnable.data > 0;
+            bool isEventTimeHistoryOption = (rec.PurOptions & 16u) > 0 &&
                                 (rec.UserProperties.OptionsMask.data & 16u) > 0 &&
                                 (rec.MeasProperties.ExceedanceTimeHistoryEnable.data > 0);
 
@@ -1087,7 +1077,7 @@ namespace BrireTo.SelmeVex.LanteNor
             dict.Add(BlockTag.DoseInfoData_Tag, new Tuple<int, string>(nOrder++, "Dosimetry"));            // TWA_Tag
             dict.Add(BlockTag.LnTableData_Tag, new Tuple<int, string>(nOrder++, "LN Table"));
 
-            if (isPption)
+            if (isEventOption)
             {
                 dict.Add(BlockTag.EventData_Tag, new Tuple<int, string>(nOrder++, "Events"));
             }
@@ -1107,20 +1097,20 @@ namespace BrireTo.SelmeVex.LanteNor
                 dict.Add(BlockTag.VoiceData_Tag, new Tuple<int, string>(nOrder++, "Voice Record"));
             }
 
-            if (isThPption)
+            if (isTimeHistoryOption)
             {
                 dict.Add(BlockTag.TimeHistoryBlock_Tag, new Tuple<int, string>(nOrder++, "Time History"));
             }
 
-            if (isPption)
+            if (isEventOption)
             {
                 dict.Add(BlockTag.EventRecordBlock_Tag, new Tuple<int, string>(nOrder++, "Events"));
             }
-            if (isMtPption)
+            if (isMeasHistoryOption)
             {
                 dict.Add(BlockTag.StatisticsHistory_Tag, new Tuple<int, string>(nOrder++, "Measurement History"));
             }
-            if (isExTHPption)
+            if (isEventTimeHistoryOption)
             {
                 dict.Add(BlockTag.EventTimeHistory_Tag, new Tuple<int, string>(nOrder++, "Events Time History"));
             }
@@ -1166,7 +1156,7 @@ namespace BrireTo.SelmeVex.LanteNor
                 dfh = LDConvert.ByteArrayToStruct<DataFileHeader_t>(data, 0);
                 bGoodHeader = true;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 bGoodHeader = false;
             }
@@ -1610,7 +1600,7 @@ namespace BrireTo.SelmeVex.LanteNor
 
             rec.SlmRec.StartTime = stat.starttime;
             rec.SlmRec.EndTime = stat.endtime;
-            rec.SlmRec.RunTime = stat.count / (float)10;
+            rec.SlmRec.RunTime = stat.count / 10f;
             rec.SlmRec.PauseTime = stat.pausetime;
             rec.SlmRec.PreampName = " ";
 
@@ -1793,7 +1783,7 @@ namespace BrireTo.SelmeVex.LanteNor
             //       of a different type invalidates the block.
             long startPosition = fs.Position;
             byte[] bytes = reader.ReadBytes(4);
-            fs.Seek(startPosition - 4 - startPosition, SeekOrigin.Current);
+            fs.Seek(-4, SeekOrigin.Current);
 
             string token = Encoding.ASCII.GetString(bytes).ToLower();
 
@@ -1803,50 +1793,50 @@ namespace BrireTo.SelmeVex.LanteNor
                 if (abi.firstRec)
                 {
                     abi.firstRec = false;
-                    abi.format = BrireTo.SelmeVex.LDCommon.Legacy.AudioFormat.OggVorbis;
+                    abi.format = AudioFormat.OggVorbis;
                     abi.token = token;
                 }
 
                 // If the audio format was not set previously, then we need to set it to OggVorbis
-                if ((BrireTo.SelmeVex.LDCommon.Legacy.AudioFormat.OggVorbis != abi.format) && String.IsNullOrEmpty(abi.token))
+                if ((AudioFormat.OggVorbis != abi.format) && String.IsNullOrEmpty(abi.token))
                 {
-                    abi.format = BrireTo.SelmeVex.LDCommon.Legacy.AudioFormat.OggVorbis;
+                    abi.format = AudioFormat.OggVorbis;
                     abi.token = token;
                 }
 
                 // If the OGG audio record is not the same token as the first OGG record, then this record is bogus and Audio Block is invalid for recovering OGG any further
-                if ((BrireTo.SelmeVex.LDCommon.Legacy.AudioFormat.OggVorbis != abi.format) && (token != abi.token))
+                if ((AudioFormat.OggVorbis != abi.format) && (token != abi.token))
                 {
                     abi.valid = false;
                     return;
                 }
 
                 // Audio block record is still valid and hopefully 'pure' audio data.  Read whatever is there for a valid ogg audio file.
-                record.Format = BrireTo.SelmeVex.LDCommon.Legacy.AudioFormat.OggVorbis;
+                record.Format = AudioFormat.OggVorbis;
                 record.Data = reader.ReadBytes(bi.dataLen);
             }
             else
             {
-                record.Format = BrireTo.SelmeVex.LDCommon.Legacy.AudioFormat.Wav;
+                record.Format = AudioFormat.Wav;
                 if ("riff" == token)
                 {
                     // Process the AUDIO BLOCK first time
                     if (abi.firstRec)
                     {
                         abi.firstRec = false;
-                        abi.format = BrireTo.SelmeVex.LDCommon.Legacy.AudioFormat.Wav;
+                        abi.format = AudioFormat.Wav;
                         abi.token = token;
                     }
 
                     // If the audio format was OGG previously, then we need to set it to Wav
-                    if ((BrireTo.SelmeVex.LDCommon.Legacy.AudioFormat.Wav != abi.format) && String.IsNullOrEmpty(abi.token))
+                    if ((AudioFormat.Wav != abi.format) && String.IsNullOrEmpty(abi.token))
                     {
-                        abi.format = BrireTo.SelmeVex.LDCommon.Legacy.AudioFormat.Wav;
+                        abi.format = AudioFormat.Wav;
                         abi.token = token;
                     }
 
                     // If the Wav audio record is not the same token as the first wav record, then this record is bogus and Audio Block is invalid for recovering Wav any further
-                    if ((BrireTo.SelmeVex.LDCommon.Legacy.AudioFormat.Wav != abi.format) && (token != abi.token))
+                    if ((AudioFormat.Wav != abi.format) && (token != abi.token))
                     {
                         abi.valid = false;
                         return;
@@ -1883,12 +1873,12 @@ namespace BrireTo.SelmeVex.LanteNor
                     if (abi.firstRec)
                     {
                         abi.firstRec = false;
-                        abi.format = BrireTo.SelmeVex.LDCommon.Legacy.AudioFormat.Wav;
+                        abi.format = AudioFormat.Wav;
                         abi.token = string.Empty;
                     }
 
                     // If the audio format was OGG or Wav previously, then this record is invalid
-                    if ((BrireTo.SelmeVex.LDCommon.Legacy.AudioFormat.Wav != abi.format) && !String.IsNullOrEmpty(abi.token))
+                    if ((AudioFormat.Wav != abi.format) && !String.IsNullOrEmpty(abi.token))
                     {
                         abi.valid = false;
                         return;
@@ -1904,9 +1894,7 @@ namespace BrireTo.SelmeVex.LanteNor
                     if ((record.PreRecord < 0) || (record.NumSamples < 0) || (record.Type < 0) || (record.SampleRate < 0) || (record.Gain < 0.0f))
                     {
                         int headerSiz = 20;          // sizeof int x 5 - basic audio block header
-                        startPosition = fs.Position;
-                        long seekPos = startPosition - headerSiz - startPosition;
-                        fs.Seek(seekPos, SeekOrigin.Current);
+                        fs.Seek(-headerSiz, SeekOrigin.Current);
                         abi.valid = false;
                         return;
                     }
@@ -2002,8 +1990,8 @@ namespace BrireTo.SelmeVex.LanteNor
                     timeHistRec.TimeStamp = tHistData.timestamp;
 
                     // Session log time histories always have the high bit (end of session) set in the flag - others will not
-                    bool bTruessionSessionLog = (tHistData.flag & 0x80000000) > 0;
-                    if (bTruessionSessionLog)
+                    bool bSessionLog = (tHistData.flag & 0x80000000) > 0;
+                    if (bSessionLog)
                     {
                         timeHistRec.Action = tHistData.action;
                         timeHistRec.RecordNum = tHistData.record;
@@ -2411,9 +2399,8 @@ namespace BrireTo.SelmeVex.LanteNor
                         eInfo.MaxWindDir = eRec.weather.max_wind_dir;
                     }
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    string sTmp = ex.Message;
                 }
                 byte[] eData = new byte[FloatSize];
                 Single eVal = 0;
@@ -2483,7 +2470,7 @@ namespace BrireTo.SelmeVex.LanteNor
                         nBand = (int)rec.SlmRec.Rt60Bandwidth;
                     }
 
-                    byte[] blockTag = new byte[FloatSize];
+                    byte[] floatData = new byte[FloatSize];
                     Single val = 0;
                     int nSpectraBands = CalcNumSpectra(nSpecTH, nBand);
                     int maxSpecTHRec = (int)(eInfo.NumTHSamples + eInfo.NumPreTrigTHSamples + eInfo.NumPostTrigTHSamples);
@@ -2491,24 +2478,24 @@ namespace BrireTo.SelmeVex.LanteNor
                     int readSize = eInfo.ETHData.NumSamples;
                     for (int idxTH = 0; idxTH < readSize; ++idxTH)
                     {
-                        fs.Read(blockTag, 0, FloatSize);
-                        val = BitConverter.ToSingle(blockTag, 0);
+                        fs.Read(floatData, 0, FloatSize);
+                        val = BitConverter.ToSingle(floatData, 0);
                         eInfo.ETHData.ETHRecs[idxTH].level = SlmConvert.VsqTodB(val);
                         for (int idxBan = 0; idxBan < nSpectraBands; ++idxBan)
                         {
-                            fs.Read(blockTag, 0, FloatSize);
-                            val = BitConverter.ToSingle(blockTag, 0);
+                            fs.Read(floatData, 0, FloatSize);
+                            val = BitConverter.ToSingle(floatData, 0);
                             eInfo.ETHData.ETHRecs[idxTH].oba[idxBan] = SlmConvert.VsqTodB(val);
                         }
 
                         if (bi.ver > 1)
                         {
-                            fs.Read(blockTag, 0, FloatSize);
-                            val = BitConverter.ToSingle(blockTag, 0);
+                            fs.Read(floatData, 0, FloatSize);
+                            val = BitConverter.ToSingle(floatData, 0);
                             eInfo.ETHData.ETHRecs[idxTH].wind.max_speed = val;
 
-                            fs.Read(blockTag, 0, FloatSize);
-                            val = BitConverter.ToSingle(blockTag, 0);
+                            fs.Read(floatData, 0, FloatSize);
+                            val = BitConverter.ToSingle(floatData, 0);
                             eInfo.ETHData.ETHRecs[idxTH].wind.direction = val;
                         }
                     }
@@ -2519,8 +2506,8 @@ namespace BrireTo.SelmeVex.LanteNor
 
         private void ProcessBlockOverload(FileStream fs, RecordInfo rec, BlockInfo bi)
         {
-            Overload_t laod = new Overload_t();
-            int readSize = Math.Min(Marshal.SizeOf(laod), bi.dataLen);
+            Overload_t overload = new Overload_t();
+            int readSize = Math.Min(Marshal.SizeOf(overload), bi.dataLen);
             byte[] data = new byte[readSize];
             fs.Read(data, 0, readSize);
             if (bi.dataLen > readSize)      // Put the stream back to the proper place
@@ -2528,15 +2515,15 @@ namespace BrireTo.SelmeVex.LanteNor
                 fs.Seek(bi.dataLen - readSize, SeekOrigin.Current);
             }
 
-            laod = LDConvert.ByteArrayToStruct<Overload_t>(data, 0);
-            rec.SlmRec.OverLoads = laod;
+            overload = LDConvert.ByteArrayToStruct<Overload_t>(data, 0);
+            rec.SlmRec.OverLoads = overload;
 
         }
 
         private void ProcessBlockDailyNoise(FileStream fs, RecordInfo rec, BlockInfo bi)
         {
-            DailyNoise_t dayz = new DailyNoise_t();
-            int readSize = Math.Min(Marshal.SizeOf(dayz), bi.dataLen);
+            DailyNoise_t dailyNoise = new DailyNoise_t();
+            int readSize = Math.Min(Marshal.SizeOf(dailyNoise), bi.dataLen);
             byte[] data = new byte[readSize];
             fs.Read(data, 0, readSize);
             if (bi.dataLen > readSize)      // Put the stream back to the proper place
@@ -2544,8 +2531,8 @@ namespace BrireTo.SelmeVex.LanteNor
                 fs.Seek(bi.dataLen - readSize, SeekOrigin.Current);
             }
 
-            dayz = LDConvert.ByteArrayToStruct<DailyNoise_t>(data, 0);
-            rec.SlmRec.DailyNoise = dayz;
+            dailyNoise = LDConvert.ByteArrayToStruct<DailyNoise_t>(data, 0);
+            rec.SlmRec.DailyNoise = dailyNoise;
         }
 
         private void ProcessBlockGPS(FileStream fs, RecordInfo rec, BlockInfo bi)
@@ -2556,7 +2543,7 @@ namespace BrireTo.SelmeVex.LanteNor
             fs.Read(data, 0, readSize);
             if (bi.dataLen > readSize)      // Put the stream back to the proper place
             {
-                fs.Seek((int)(bi.dataLen - readSize), SeekOrigin.Current);
+                fs.Seek(bi.dataLen - readSize, SeekOrigin.Current);
             }
 
             gps = LDConvert.ByteArrayToStruct<Gps_t>(data, 0);
@@ -2809,8 +2796,8 @@ namespace BrireTo.SelmeVex.LanteNor
 
         private void ProcessBlockRaRt60Record(FileStream fs, RecordInfo rec, BlockInfo bi)
         {
-            Exceedance_t exceedan = new Exceedance_t();
-            int recLen = Marshal.SizeOf(exceedan);
+            Exceedance_t exceedance = new Exceedance_t();
+            int recLen = Marshal.SizeOf(exceedance);
             int blockLen = Math.Min(recLen, bi.dataLen);
             byte[] data = new byte[blockLen];
 
@@ -2825,25 +2812,25 @@ namespace BrireTo.SelmeVex.LanteNor
                 eInfo = new EventInfo();
                 fs.Read(data, 0, blockLen);
 
-                exceedan = LDConvert.ByteArrayToStruct<Exceedance_t>(data, 0);
+                exceedance = LDConvert.ByteArrayToStruct<Exceedance_t>(data, 0);
                 eInfo.Id = idx;
-                eInfo.THIndex = exceedan.THrecord;
-                eInfo.StartTime = exceedan.timestamp;
-                eInfo.Duration = exceedan.duration;
-                eInfo.Leq = SlmConvert.VsqTodB(exceedan.level);
-                eInfo.MaxSPL = SlmConvert.VsqTodB(exceedan.max);
-                eInfo.PeakMax = SlmConvert.VsqTodB(exceedan.pkmax);
-                eInfo.MaxSPLTime = exceedan.tmax;
-                eInfo.NumTHSamples = exceedan.ExTHcount;
-                eInfo.NumPreTrigTHSamples = exceedan.ExTHpretrigger;
-                eInfo.NumPostTrigTHSamples = exceedan.ExTHposttrigger;
-                eInfo.TrigLevel = SlmConvert.VsqTodB(exceedan.triglevel);
-                eInfo.ObaOverLoad = (exceedan.flag & (uint)EventFlag.OBA_OVERSTEPPED) != 0;
-                eInfo.OverLoad = (exceedan.flag & (uint)EventFlag.OVERSTEPPED) != 0;
-                eInfo.THOverLoad = exceedan.flag != 0;
-                eInfo.ObaTHOverLoad = exceedan.flag != 0;
-                eInfo.SRNumber = exceedan.NumSR;
-                eInfo.ExcTHIndex = exceedan.CurrExTHlocation;
+                eInfo.THIndex = exceedance.THrecord;
+                eInfo.StartTime = exceedance.timestamp;
+                eInfo.Duration = exceedance.duration;
+                eInfo.Leq = SlmConvert.VsqTodB(exceedance.level);
+                eInfo.MaxSPL = SlmConvert.VsqTodB(exceedance.max);
+                eInfo.PeakMax = SlmConvert.VsqTodB(exceedance.pkmax);
+                eInfo.MaxSPLTime = exceedance.tmax;
+                eInfo.NumTHSamples = exceedance.ExTHcount;
+                eInfo.NumPreTrigTHSamples = exceedance.ExTHpretrigger;
+                eInfo.NumPostTrigTHSamples = exceedance.ExTHposttrigger;
+                eInfo.TrigLevel = SlmConvert.VsqTodB(exceedance.triglevel);
+                eInfo.ObaOverLoad = (exceedance.flag & (uint)EventFlag.OBA_OVERSTEPPED) != 0;
+                eInfo.OverLoad = (exceedance.flag & (uint)EventFlag.OVERSTEPPED) != 0;
+                eInfo.THOverLoad = exceedance.flag != 0;
+                eInfo.ObaTHOverLoad = exceedance.flag != 0;
+                eInfo.SRNumber = exceedance.NumSR;
+                eInfo.ExcTHIndex = exceedance.CurrExTHlocation;
 
                 byte[] trgData = new byte[t2Len];
                 fs.Read(trgData, 0, t2Len);
@@ -3133,23 +3120,23 @@ namespace BrireTo.SelmeVex.LanteNor
 
         private void LoadSpectraData(ref SpectraInfo_t Spectra, DetectorId detector, int nDx, Detector_t Det, IntegrationMethod integration)
         {
-            Level_t Levelz;
+            Level_t detectorLevel;
             switch (detector)
             {
                 case DetectorId.MeasurementItemSEA_Impulse:
-                    Levelz = Det.impulse;
+                    detectorLevel = Det.impulse;
                     break;
 
                 case DetectorId.MeasurementItemSEA_Fast:
-                    Levelz = Det.fast;
+                    detectorLevel = Det.fast;
                     break;
 
                 case DetectorId.MeasurementItemSEA_Slow:
-                    Levelz = Det.slow;
+                    detectorLevel = Det.slow;
                     break;
 
                 default:
-                    Levelz = Det.fast;
+                    detectorLevel = Det.fast;
                     break;
             }
 
@@ -3160,12 +3147,12 @@ namespace BrireTo.SelmeVex.LanteNor
             }
             else
             {
-                level = Levelz;
+                level = detectorLevel;
             }
 
-            Spectra.minSpectra[nDx] = SlmConvert.VsqTodB(Levelz.min);
+            Spectra.minSpectra[nDx] = SlmConvert.VsqTodB(detectorLevel.min);
             Spectra.overallSpectra[nDx] = SlmConvert.VsqTodB(level.level);
-            Spectra.maxSpectra[nDx] = SlmConvert.VsqTodB(Levelz.max);
+            Spectra.maxSpectra[nDx] = SlmConvert.VsqTodB(detectorLevel.max);
         }
 
         private int CalcNumSpectra(int spectra, int bandwidth)
@@ -3249,7 +3236,7 @@ namespace BrireTo.SelmeVex.LanteNor
             return pOffset;
         }
 
-        private BrireTo.SelmeVex.LDCommon.Legacy.MeterType GetMeterType(string val)
+        private MeterType GetMeterType(string val)
         {
             MeterType meterType = default(MeterType);
 

@@ -11,7 +11,7 @@ namespace BrireTo.SelmeVex.LDCommon.MetaData
     public class MetaRecord
     {
         // "MFST": this_prev of the manifest block and the marker in the file's last 8 bytes
-        private const uint ManifestMarker = 1296454484;
+        public const uint ManifestMarker = 1296454484;
         private const int HeaderSize = 20;
 
         public ManifestMetaBlock ManifestBlock { get; set; } = new ManifestMetaBlock();
