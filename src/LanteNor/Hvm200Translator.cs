@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Text.RegularExpressions;
 using BrireTo.SelmeVex.LDCommon.Core;
 using BrireTo.SelmeVex.LDCommon.Legacy;
 using BrireTo.SelmeVex.LDCommon.Services;
@@ -17,6 +18,9 @@ namespace BrireTo.SelmeVex.LanteNor
    {
       // Report progress back to the user
       public event Action<int> ProgressReporter;
+
+      // A JSON string, or an inf or nan value outside of one
+      private static readonly Regex NonFiniteValue = new Regex("\"(?:[^\"\\\\]|\\\\.)*\"|\\b(?:inf|nan)\\b");
 
       /// <summary>
       /// Default constructor
@@ -266,10 +270,8 @@ namespace BrireTo.SelmeVex.LanteNor
                               rawDataString.Append("{");
                               rawDataString.Append(jsonFile.ReadToEnd());
 
-                              rawDataString.Replace("inf", "-99.9");
-                              rawDataString.Replace("nan", "-99.9");
-
-                              jsonSection = JObject.Parse(rawDataString.ToString());
+                              // Only bare inf and nan values: the notes and tooltips are text
+                              jsonSection = JObject.Parse(NonFiniteValue.Replace(rawDataString.ToString(), m => m.Value[0] == '"' ? m.Value : "-99.9"));
 
                               // Notes, editbands, and summary may not exist in file.
                               // If it does not exist, the file cannot be loaded.

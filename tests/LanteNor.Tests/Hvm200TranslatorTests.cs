@@ -67,7 +67,7 @@ namespace LanteNor.Tests
             Assert.Equal("Overall note", rec.OverallNote.noteText);
             Assert.Equal(Epoch.AddSeconds(Start), rec.OverallNote.timeStamp);
             Assert.Equal(AnnotationTypes.SAFFIRE_MANUAL, rec.MeterNotesList[1].Type);
-            Assert.Equal("first" + Environment.NewLine + "second", rec.MeterNotesList[1].Text);
+            Assert.Equal("first information" + Environment.NewLine + "second", rec.MeterNotesList[1].Text);
             Assert.Equal(2, rec.EditBands.Count);
             Assert.Equal("band one", rec.EditBands[0].Tooltip);
             Assert.Equal(0.5, rec.EditBands[0].Offset);
@@ -191,7 +191,7 @@ namespace LanteNor.Tests
             lines.Add("],");
             var rest = new List<string>
             {
-                "\"Notes\":[{\"O" + Start + "\":\"Overall note\"},{\"M" + (Start + 3) + "\":\"first\"},{\"M" + (Start + 3) + "\":\"second\"}]",
+                "\"Notes\":[{\"O" + Start + "\":\"Overall note\"},{\"M" + (Start + 3) + "\":\"first information\"},{\"M" + (Start + 3) + "\":\"second\"}]",
                 "\"EditBands\":[{\"Type\":1,\"Offset\":0.5,\"Start\":1.0,\"Width\":2.0,\"Tip\":\"band one\"},{\"Type\":2,\"Start\":3.0,\"Width\":1.0,\"Tip\":\"band two\"}]"
             };
             if (withSummary)
