@@ -403,8 +403,9 @@ namespace BrireTo.SelmeVex.LanteNor
             }
             result = true;
          }
-         catch (Exception)
+         catch (Exception e)
          {
+            Console.WriteLine($"Error occurred while processing the data section: {e.Message}");
          }
          return result;
       }
@@ -479,8 +480,9 @@ namespace BrireTo.SelmeVex.LanteNor
 
             result = true;
          }
-         catch (Exception)
+         catch (Exception e)
          {
+            Console.WriteLine($"Error occurred while processing the summary section: {e.Message}");
             result = false;
          }
          return result;

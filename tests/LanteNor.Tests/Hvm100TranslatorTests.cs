@@ -97,19 +97,36 @@ namespace LanteNor.Tests
             byte[] bad = Record(1, start, 4, 150);
             // Month 0x13 is no month: the summary section of the first record cannot be read.
             bad[56 + 1920 + (int)Marshal.OffsetOf<Summary_t>(nameof(Summary_t.Month))] = 0x13;
+            // Wrapped at interval 100 of a 4 s run: the time history index lies past the data read.
+            byte[] wrapped = Record(3, start.AddMinutes(20), 4, 150);
+            BitConverter.GetBytes((short)100).CopyTo(wrapped, 56 + 1920 + (int)Marshal.OffsetOf<Summary_t>(nameof(Summary_t.TimeHistoryIndex)));
+            BitConverter.GetBytes((ushort)1).CopyTo(wrapped, 56 + 1920 + (int)Marshal.OffsetOf<Summary_t>(nameof(Summary_t.NumberofWraps)));
             string path = Path.Combine(dir, "baddate.bin");
             using (var file = new FileStream(path, FileMode.Create))
             {
                 file.Write(bad);
                 file.Write(Record(2, start.AddMinutes(10), 3, 300));
+                file.Write(wrapped);
             }
+            TextWriter console = Console.Out;
+            var output = new StringWriter();
+            Console.SetOut(output);
+            try
+            {
+                var (reply, info) = new Hvm100Translator().TranslateFileComplete(path, false);
 
-            var (reply, info) = new Hvm100Translator().TranslateFileComplete(path, false);
-
-            Assert.Equal(ServiceResponse.InvalidFileData, reply.Response);
-            Assert.Equal(2, info.RecordList.Count);
-            Assert.Empty(info.RecordList[0].HvmRec.HVMSampleData);
-            Assert.Equal(3, info.RecordList[1].HvmRec.HVMSampleData.Count);
+                Assert.Equal(ServiceResponse.InvalidFileData, reply.Response);
+                Assert.Equal(3, info.RecordList.Count);
+                Assert.Empty(info.RecordList[0].HvmRec.HVMSampleData);
+                Assert.Equal(3, info.RecordList[1].HvmRec.HVMSampleData.Count);
+                // Both failures keep their cause.
+                Assert.Contains("summary section", output.ToString());
+                Assert.Contains("data section", output.ToString());
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
         }
 
         [Fact]
