@@ -123,8 +123,15 @@ namespace BrireTo.SelmeVex.LanteNor
                         }
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    // The file opened, so its records could not be read or split: report it, a retry would not help
+                    if (bFileOpenSuccess)
+                    {
+                        reply.Response = ServiceResponse.InvalidData;
+                        reply.Message = "Translate file: [" + fileName + "]: Fail - " + ex.Message;
+                        return new Tuple<ServiceReply, DataFileInfo>(reply, dataFiles);
+                    }
                     Thread.Sleep(nRetryDelayMilliSec); // milliseconds
                 }
 
@@ -214,7 +221,7 @@ namespace BrireTo.SelmeVex.LanteNor
                     }
                     catch (Exception)
                     {
-                        newFileName = newFileName.Insert(newFileName.IndexOf(".ldbin"), "_TOO_LARGE");
+                        newFileName = newFileName.Insert(newFileName.Length - fileNameExt.Length, "_TOO_LARGE");
                         fi = new FileInfo(newFileName);
                         using (var writer2 = new BinaryWriter(fi.Open(FileMode.Create, FileAccess.ReadWrite, FileShare.Read)))
                         {
@@ -529,7 +536,9 @@ namespace BrireTo.SelmeVex.LanteNor
             GotUserProps = false;
             GotSysProps = false;
             GotOverallProps = false;
+            GotSessionLog = false;
             GotEventTriggerProps = false;
+            blkHdrFailureMsgList.Clear();
 
             return ParseRecord(fs, rec);
         }
@@ -579,7 +588,7 @@ namespace BrireTo.SelmeVex.LanteNor
 
             rec.SlmRec.FWVersion = dParsed;
             rec.SlmRec.FirmwareRev = dfh.version;
-            rec.SlmRec.SerialNumberStr = string.Format("{0:0000000}", dfh.serialnum);
+            rec.SlmRec.SerialNumberStr = string.Format("{0:0000000}", int.Parse(dfh.serialnum));
             rec.SlmRec.SerialNumber = int.Parse(dfh.serialnum);
             
             rec.SlmRec.StartTime = dfh.began;
@@ -1878,7 +1887,7 @@ namespace BrireTo.SelmeVex.LanteNor
                     }
 
                     // If the audio format was OGG or Wav previously, then this record is invalid
-                    if ((AudioFormat.Wav != abi.format) && !String.IsNullOrEmpty(abi.token))
+                    if ((AudioFormat.Wav != abi.format) || !String.IsNullOrEmpty(abi.token))
                     {
                         abi.valid = false;
                         return;

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using BrireTo.SelmeVex.LanteNor;
+using BrireTo.SelmeVex.LDCommon.Core;
 using BrireTo.SelmeVex.LDCommon.Legacy;
 using BrireTo.SelmeVex.LDCommon.Services;
 using Xunit;
@@ -60,6 +61,7 @@ namespace LanteNor.Tests
             Assert.Equal(ServiceResponse.Success, result.Item1.Response);
             SlmRecord rec = Assert.Single(result.Item2.RecordList).SlmRec;
             Assert.Equal(1234, rec.SerialNumber);
+            Assert.Equal("0001234", rec.SerialNumberStr);
             Assert.Equal(Db(2.5e6f), rec.Leq, 1e-4);
             Assert.Equal(Db(1e6f), rec.LAeq, 1e-4);
             Assert.Equal(Db(1e8f), rec.Max, 1e-4);
@@ -153,6 +155,29 @@ namespace LanteNor.Tests
         }
 
         [Fact]
+        public void RawAudioRecordAfterWavRecordIsDropped()
+        {
+            short[] samples = { 7, -8, 9 };
+            var wav = new MemoryStream();
+            var writer = new BinaryWriter(wav);
+            WaveAudio.WriteHeader(writer, 8000, 1, 16, samples.Length * 2);
+            writer.Write(Shorts(samples));
+            byte[] record = Record("1234", "2.4", 0, 0, 2, 0, 0,
+                Preamble((int)ObaBandwidth.OCTAVE)
+                .Append(Overall(Start, 2.5e6f))
+                .Append(Session())
+                .Append(Block(BlockTag.AudioData_Tag, 1, wav.ToArray()))
+                .Append(Block(BlockTag.AudioData_Tag, 1, Ints(0, 2, (int)BlockTag.AudioData_Tag, 8000, 1).Concat(Shorts(5, 6)).ToArray()))
+                .ToArray());
+            string path = WriteLdbin("mixed.ldbin", record);
+
+            var result = new SlmTranslator().TranslateFileComplete(path);
+
+            SoundRecord audio = Assert.Single(Assert.Single(result.Item2.RecordList).SlmRec.SessionLog.AudioData);
+            AssertWav(audio.Data, 8000, samples);
+        }
+
+        [Fact]
         public void FirmwareBefore22OnModelOtherThan831IsObsolete()
         {
             string path = WriteLdbin("old.ldbin", Record("1234", "2.1", 0, 0, 0, 0, 0, Preamble((int)ObaBandwidth.OCTAVE)));
@@ -227,6 +252,41 @@ namespace LanteNor.Tests
                 Assert.Equal(Start + 3600 * i, rec.StartTime);
                 Assert.Equal(Db(1e6f * (i + 2)), rec.Leq, 1e-4);
                 Assert.True(File.Exists(Path.Combine(_dir, "multi_" + (i + 1) + ".ldbin")));
+            }
+
+            // A folder in the way of a part: the split fails, and the reply says so.
+            string blocked = WriteLdbin("blocked.ldbin", records);
+            Directory.CreateDirectory(Path.Combine(_dir, "blocked_1.ldbin"));
+
+            var failed = new SlmTranslator().TranslateFileComplete(blocked);
+
+            Assert.Equal(ServiceResponse.InvalidData, failed.Item1.Response);
+            Assert.Contains("blocked_1.ldbin", failed.Item1.Message);
+            Assert.Empty(failed.Item2.RecordList);
+        }
+
+        [Fact]
+        public void SplitPartsWithBadBlocksEachNameTheirErrorsAndAMissingSessionLogIsCritical()
+        {
+            byte[] broken = Enumerable.Repeat((byte)0xFF, Marshal.SizeOf<BlockHeader_t>()).ToArray();
+            byte[][] records = Enumerable.Range(0, 3).Select(i => Record("1234", "2.4", (uint)PurItems.ObaByTime, 1, 1, 0, 0,
+                Preamble((int)ObaBandwidth.OCTAVE)
+                .Append(Overall(Start, 2.5e6f))
+                .Append(i < 2 ? Session() : new byte[0])
+                .Append(Block(BlockTag.VoiceData_Tag, 2, Shorts(8000, 1, 2)))
+                .Append(broken)
+                .Append(Block(BlockTag.AudioData_Tag, 1, Ints(0, 2, (int)BlockTag.AudioData_Tag, 8000, 1).Concat(Shorts(5, 6)).ToArray()))
+                .ToArray())).ToArray();
+            string path = WriteLdbin("parts.ldbin", records);
+
+            var result = new SlmTranslator().TranslateFileComplete(path);
+
+            Assert.Equal(ServiceResponse.Multiple, result.Item1.Response);
+            Assert.Contains("parts_3.ldbin]: Fail - error(s) in critical section(s).", result.Item1.Message);
+            Assert.Equal(2, result.Item2.RecordList.Count);
+            foreach (RecordInfo rec in result.Item2.RecordList)
+            {
+                Assert.EndsWith("There may be missing data in the Session Log or Voice Record sections.", rec.SlmRec.Note);
             }
         }
 
